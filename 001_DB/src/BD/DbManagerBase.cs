@@ -1,7 +1,6 @@
 using DB.Clases;
 using DB.Exceptions;
 using ExtensionMethods;
-using Grilla;
 using System;
 using System.Linq;
 using System.Collections.Generic;
@@ -824,23 +823,23 @@ namespace BD
         {
             bool _result = true;
 
-            if ((e.Argument as UpdateTableArguments).CompanyId == null)
+            if (((UpdateTableArguments)e.Argument).CompanyId == null)
             {
-                _result = LaunchSystemTablesUpdate((e.Argument as UpdateTableArguments).CurrentVerion);
+                _result = LaunchSystemTablesUpdate(((UpdateTableArguments)e.Argument).CurrentVerion);
             }
             else
             {
                 try
                 {
-                    _result = LaunchCompanyTablesUpdate((e.Argument as UpdateTableArguments).CompanyId, (e.Argument as UpdateTableArguments).CurrentVerion);
+                    _result = LaunchCompanyTablesUpdate(((UpdateTableArguments)e.Argument).CompanyId, ((UpdateTableArguments)e.Argument).CurrentVerion);
                     if (_result)
                     {
-                        _result = LaunchStoredProceduresUpdate((e.Argument as UpdateTableArguments).CompanyId, (e.Argument as UpdateTableArguments).CurrentVerion);
+                        _result = LaunchStoredProceduresUpdate(((UpdateTableArguments)e.Argument).CompanyId, ((UpdateTableArguments)e.Argument).CurrentVerion);
                     }
 
                     if (_result)
                     {
-                        _result = LaunchScriptsUpdate((e.Argument as UpdateTableArguments).CompanyId, (e.Argument as UpdateTableArguments).CurrentVerion);
+                        _result = LaunchScriptsUpdate(((UpdateTableArguments)e.Argument).CompanyId, ((UpdateTableArguments)e.Argument).CurrentVerion);
                     }
                 }
                 catch (Exception error)

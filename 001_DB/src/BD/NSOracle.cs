@@ -17,12 +17,26 @@ namespace BD
             this.m_dbSettings = settings;
             m_companyId = settings.CompanyId;
             ObtainConnectionString(settings.User, settings.Password, settings.Database, (int) settings.DbAuthentificationSystem, settings.ServerAddress);
+            CurrentServer = ServerType.Oracle;
+        }
+
+        /// <summary>
+        /// On Oracle a database is a user (schema) of the instance
+        /// </summary>
+        public override bool CreateDatabase(string databaseName)
+        {
+            return NonQuery("CREATE USER " + databaseName + " IDENTIFIED BY " + databaseName);
+        }
+
+        public override bool DatabaseExists(string name)
+        {
+            return Scalar("SELECT COUNT(*) FROM ALL_USERS WHERE USERNAME = '" + QuoteLiteral(name.ToUpper()) + "'") > 0;
         }
 
         public void ObtainConnectionString(string user, string password, string database)
         {
-            var adressList = ConnectionSettings.ServerAddress;
-            var auth = ConnectionSettings.AuthentificationSystem;
+            var adressList = DatabaseSettings.ServerAddress;
+            var auth = DatabaseSettings.DbAuthentificationSystem;
             if (auth == AuthentificationSystem.TrustedConnection || auth == AuthentificationSystem.TNS)
             {
                 connectionString = string.Format("Data Source={0};User ID={1};Password={2};Min Pool Size=10;Connection Lifetime=120",
@@ -692,6 +706,40 @@ namespace BD
             {
                 m_transactionCnn = (OracleConnection)value;
             }
+        }
+
+        public override bool ExecuteProcedure(string procedureName, System.Collections.Generic.KeyValuePair<string, object>[] parameters)
+        {
+            bool result = true;
+            using (m_cnn = new OracleConnection(connectionString))
+            {
+                try
+                {
+                    m_cnn.Open();
+                    using (var cmd = new OracleCommand(procedureName, (OracleConnection)m_cnn))
+                    {
+                        cmd.CommandType = CommandType.StoredProcedure;
+                        foreach (var parameter in parameters)
+                        {
+                            cmd.Parameters.AddWithValue(parameter.Key, parameter.Value);
+                        }
+                        cmd.ExecuteNonQuery();
+                    }
+                }
+                catch (OracleException ex)
+                {
+                    Err.Code = ex.Code.ToString();
+                    Err.Description = string.Format("Query: {2}{0} Oracle Error: {2}{1}", procedureName, ex.Message, (char)13);
+                    result = false;
+                }
+                catch (InvalidOperationException ex)
+                {
+                    Err.Code = "-1";
+                    Err.Description = string.Format("Query: {2}{0} Oracle Error: {2}{1}", procedureName, ex.Message, (char)13);
+                    result = false;
+                }
+            }
+            return result;
         }
 
         public string ConnectionString

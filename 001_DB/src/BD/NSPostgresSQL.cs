@@ -6,7 +6,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using CommonData.ErrorCodes;
-using FieldExist = Library.Types.FieldExist;
 using Npgsql;
 using NpgsqlTypes;
 

@@ -231,15 +231,15 @@ namespace BD
 
         public override NSIDB Previous(string table, string idField, string idValue)
         {
-            string query = string.Format("SELECT TOP 1 * FROM {0} WHERE {1} < '{2}' ORDER BY {1} DESC", table, idField, idValue?.Replace("'", "''"));
-            NSSQLServer nsdb = new NSSQLServer(m_dbSettings);
+            string query = string.Format("SELECT * FROM {0} WHERE {1} < '{2}' ORDER BY {1} DESC LIMIT 1", table, idField, idValue?.Replace("'", "''"));
+            NSSQLite nsdb = new NSSQLite(m_dbSettings);
 
             nsdb.Query(query);
             if ((nsdb.HasRows == false) && (nsdb.HasErrors == false))
             {
                 //Case: There was no previous, so it picks the last.
                 nsdb.CloseReader();
-                query = string.Format("SELECT TOP 1 * FROM {0} ORDER BY {1} DESC", table, idField);
+                query = string.Format("SELECT * FROM {0} ORDER BY {1} DESC LIMIT 1", table, idField);
                 nsdb.Query(query);
             }
 
@@ -248,15 +248,15 @@ namespace BD
 
         public override NSIDB Previous(string table, string idField, string idValue, string constantKey, string constantValue)
         {
-            string query = string.Format("SELECT TOP 1 * FROM {0} WHERE {1} < '{2}' AND {3} = '{4}' ORDER BY {1} DESC", table, idField, idValue?.Replace("'", "''"), constantKey, constantValue?.Replace("'", "''"));
-            NSSQLServer nsdb = new NSSQLServer(m_dbSettings);
+            string query = string.Format("SELECT * FROM {0} WHERE {1} < '{2}' AND {3} = '{4}' ORDER BY {1} DESC LIMIT 1", table, idField, idValue?.Replace("'", "''"), constantKey, constantValue?.Replace("'", "''"));
+            NSSQLite nsdb = new NSSQLite(m_dbSettings);
 
             nsdb.Query(query);
             if ((nsdb.HasRows == false) && (nsdb.HasErrors == false))
             {
                 //Case: There was no previous, so it picks the last.
                 nsdb.CloseReader();
-                query = string.Format("SELECT TOP 1 * FROM {0} WHERE {1} = '{2}' ORDER BY {3} DESC", table, constantKey, constantValue?.Replace("'", "''"), idField);
+                query = string.Format("SELECT * FROM {0} WHERE {1} = '{2}' ORDER BY {3} DESC LIMIT 1", table, constantKey, constantValue?.Replace("'", "''"), idField);
                 nsdb.Query(query);
             }
 
@@ -265,15 +265,15 @@ namespace BD
 
         public override NSIDB PreviousReport(string table, string idField, string idValue, string idType)
         {
-            string query = string.Format("SELECT TOP 1 * FROM {0} WHERE {1} < '{2}' AND Tipo = '{3}' ORDER BY {1} DESC", table, idField, idValue?.Replace("'", "''"), idType?.Replace("'", "''"));
-            NSSQLServer nsdb = new NSSQLServer(m_dbSettings);
+            string query = string.Format("SELECT * FROM {0} WHERE {1} < '{2}' AND Tipo = '{3}' ORDER BY {1} DESC LIMIT 1", table, idField, idValue?.Replace("'", "''"), idType?.Replace("'", "''"));
+            NSSQLite nsdb = new NSSQLite(m_dbSettings);
 
             nsdb.Query(query);
             if ((nsdb.HasRows == false) && (nsdb.HasErrors == false))
             {
                 //Case: There was no previous, so it picks the last.
                 nsdb.CloseReader();
-                query = string.Format("SELECT TOP 1 * FROM {0} WHERE Tipo = '{1}' ORDER BY {2} DESC", table, idType?.Replace("'", "''"), idField);
+                query = string.Format("SELECT * FROM {0} WHERE Tipo = '{1}' ORDER BY {2} DESC LIMIT 1", table, idType?.Replace("'", "''"), idField);
                 nsdb.Query(query);
             }
 
@@ -287,15 +287,15 @@ namespace BD
 
         public override NSIDB Next(string table, string idField, string idValue)
         {
-            string query = string.Format("SELECT TOP 1 * FROM {0} WHERE {1} >'{2}' ORDER BY {1} ASC", table, idField, idValue?.Replace("'", "''"));
-            NSSQLServer nsdb = new NSSQLServer(m_dbSettings);
+            string query = string.Format("SELECT * FROM {0} WHERE {1} >'{2}' ORDER BY {1} ASC LIMIT 1", table, idField, idValue?.Replace("'", "''"));
+            NSSQLite nsdb = new NSSQLite(m_dbSettings);
 
             nsdb.Query(query);
             if ((nsdb.HasRows == false) && (nsdb.HasErrors == false))
             {
                 //Case: There was no next, so it picks the first.
                 nsdb.CloseReader();
-                query = string.Format("SELECT TOP 1 * FROM {0} ORDER BY {1} ASC", table, idField);
+                query = string.Format("SELECT * FROM {0} ORDER BY {1} ASC LIMIT 1", table, idField);
                 nsdb.Query(query);
             }
 
@@ -304,15 +304,15 @@ namespace BD
 
         public override NSIDB Next(string table, string idField, string idValue, string constantKey, string constantValue)
         {
-            string query = string.Format("SELECT TOP 1 * FROM {0} WHERE {1} > '{2}' AND {3} = '{4}' ORDER BY {1} ASC", table, idField, idValue?.Replace("'", "''"), constantKey, constantValue?.Replace("'", "''"));
-            NSSQLServer nsdb = new NSSQLServer(m_dbSettings);
+            string query = string.Format("SELECT * FROM {0} WHERE {1} > '{2}' AND {3} = '{4}' ORDER BY {1} ASC LIMIT 1", table, idField, idValue?.Replace("'", "''"), constantKey, constantValue?.Replace("'", "''"));
+            NSSQLite nsdb = new NSSQLite(m_dbSettings);
 
             nsdb.Query(query);
             if ((nsdb.HasRows == false) && (nsdb.HasErrors == false))
             {
                 //Case: There was no next, so it picks the first.
                 nsdb.CloseReader();
-                query = string.Format("SELECT TOP 1 * FROM {0} WHERE {1} = '{2}' ORDER BY {3} ASC", table, constantKey, constantValue?.Replace("'", "''"), idField);
+                query = string.Format("SELECT * FROM {0} WHERE {1} = '{2}' ORDER BY {3} ASC LIMIT 1", table, constantKey, constantValue?.Replace("'", "''"), idField);
                 nsdb.Query(query);
             }
 
@@ -321,15 +321,15 @@ namespace BD
 
         public override NSIDB NextReport(string table, string idField, string idValue, string idType)
         {
-            string query = string.Format("SELECT TOP 1 * FROM {0} WHERE {1} > '{2}' AND Tipo = '{3}' ORDER BY {1} ASC", table, idField, idValue?.Replace("'", "''"), idType?.Replace("'", "''"));
-            NSSQLServer nsdb = new NSSQLServer(m_dbSettings);
+            string query = string.Format("SELECT * FROM {0} WHERE {1} > '{2}' AND Tipo = '{3}' ORDER BY {1} ASC LIMIT 1", table, idField, idValue?.Replace("'", "''"), idType?.Replace("'", "''"));
+            NSSQLite nsdb = new NSSQLite(m_dbSettings);
 
             nsdb.Query(query);
             if ((nsdb.HasRows == false) && (nsdb.HasErrors == false))
             {
                 //Case: There was no next, so it picks the first.
                 nsdb.CloseReader();
-                query = string.Format("SELECT TOP 1 * FROM {0} WHERE Tipo = '{1}' ORDER BY {2} ASC", table, idType?.Replace("'", "''"), idField);
+                query = string.Format("SELECT * FROM {0} WHERE Tipo = '{1}' ORDER BY {2} ASC LIMIT 1", table, idType?.Replace("'", "''"), idField);
                 nsdb.Query(query);
             }
 

@@ -28,7 +28,7 @@ namespace DB.Clases {
         /// orEquals makes the bound inclusive: with a version of 2.0, a value of 2.0 passes only
         /// when orEquals is true.
         /// </summary>
-        public static bool VersionUpperThan(this IVersionable versionable, Func<IVersionable, double> selector, double version, bool orEquals) {
+        public static bool VersionUpperThan(this IVersionable versionable, Func<IVersionable, double> selector, double version, bool orEquals = false) {
             return orEquals ? selector(versionable) >= version : selector(versionable) > version;
         }
 
@@ -43,7 +43,7 @@ namespace DB.Clases {
         /// <summary>
         /// Same comparison, for the name or creation version chosen by the selector.
         /// </summary>
-        public static bool VersionUpperThan(this IExtendedVersionable extendedVersionable, Func<IExtendedVersionable, double> selector, double version, bool orEquals) {
+        public static bool VersionUpperThan(this IExtendedVersionable extendedVersionable, Func<IExtendedVersionable, double> selector, double version, bool orEquals = false) {
             return orEquals ? selector(extendedVersionable) >= version : selector(extendedVersionable) > version;
         }
 
@@ -55,7 +55,7 @@ namespace DB.Clases {
         /// Lets obsolescence be tested too, for example whether ObsoletedInVersion has reached the
         /// target version.
         /// </summary>
-        public static bool VersionUpperThan(this IObsoletedVersionable obsoletedVersionable, Func<IObsoletedVersionable, double> selector, double version, bool orEquals) {
+        public static bool VersionUpperThan(this IObsoletedVersionable obsoletedVersionable, Func<IObsoletedVersionable, double> selector, double version, bool orEquals = false) {
             return orEquals ? selector(obsoletedVersionable) >= version : selector(obsoletedVersionable) > version;
         }
 
