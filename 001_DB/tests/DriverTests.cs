@@ -285,4 +285,18 @@ namespace DB.Tests
             return "CREATE PROCEDURE " + name + " (IN pCodigo CHAR(10)) INSERT INTO " + m_table + " (Codigo) VALUES (pCodigo)";
         }
     }
+
+    public class PostgreSqlDriverTests : ServerDriverTests
+    {
+        public PostgreSqlDriverTests() : base(ServerType.PostgreSQL)
+        {
+        }
+
+        protected override string BinaryType => "BYTEA";
+
+        protected override string CreateProcedureSql(string name)
+        {
+            return "CREATE PROCEDURE " + name + " (pCodigo VARCHAR) LANGUAGE SQL AS $$ INSERT INTO " + m_table + " (Codigo) VALUES (pCodigo) $$";
+        }
+    }
 }

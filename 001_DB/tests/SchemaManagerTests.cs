@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using BD;
@@ -11,11 +12,12 @@ namespace DB.Tests
     /// </summary>
     public abstract class SchemaManagerTests : IDisposable
     {
-        protected readonly TestDbManager m_manager = new TestDbManager();
+        protected readonly TestDbManager m_manager;
         protected readonly string m_company = Engines.NewTableName("C").Substring(0, 6);
 
-        protected SchemaManagerTests(ServerType serverType)
+        protected SchemaManagerTests(ServerType serverType, TestDbManager manager)
         {
+            m_manager = manager;
             Engines.Use(serverType);
             Assert.True(m_manager.CreateSystemTables(), IDB.Err.Description);
         }
@@ -132,16 +134,19 @@ namespace DB.Tests
         public void UpdateVersionUpgradesInTheBackgroundWithProgress()
         {
             CreateCompanyAtVersion1();
-            int progressEvents = 0;
+            List<string> progress = new List<string>();
             ManualResetEventSlim finished = new ManualResetEventSlim();
-            m_manager.UpdateDatabaseProgress += (sender, e) => Interlocked.Increment(ref progressEvents);
+            m_manager.UpdateDatabaseProgress += (sender, e) => progress.Add(e.Current + "/" + e.Total);
             m_manager.UpdateDatabaseFinished += (sender, e) => finished.Set();
 
+            // The worker's events are raised in the order they are reported.
+            SynchronizationContext.SetSynchronizationContext(new InlineSynchronizationContext());
             m_manager.UpdateVersion(m_company, 1.00);
+            SynchronizationContext.SetSynchronizationContext(null);
 
             Assert.True(finished.Wait(TimeSpan.FromMinutes(1)));
             AssertUpgradedToVersion1_1();
-            Assert.True(progressEvents > 0);
+            Assert.Equal(new[] { "1/6", "2/6", "3/6", "4/6", "5/6", "6/6" }, progress);
         }
 
         [Fact]
@@ -171,19 +176,63 @@ namespace DB.Tests
         public void GroupDependencyListsFollowTheGroups()
         {
             Assert.Equal(new[] { DbGroup.Employees, DbGroup.Department, DbGroup.Centre, DbGroup.Workdays, DbGroup.Events, DbGroup.Payroll, DbGroup.Calendars, DbGroup.Profiles },
-                m_manager.GetDependenciesByGroup(DbGroup.Calendars));
+                m_manager.GetDependenciesByGroup(DbGroup.Calendars).ToArray());
             Assert.Equal(new[] { DbGroup.Payroll, DbGroup.Workdays, DbGroup.Employees, DbGroup.Profiles, DbGroup.AttenandancePunches, DbGroup.AttendancePhotos, DbGroup.AccessPunches, DbGroup.Petitions, DbGroup.Logs, DbGroup.Closure },
-                m_manager.GetDependenciesByGroupToDel(DbGroup.Payroll));
+                m_manager.GetDependenciesByGroupToDel(DbGroup.Payroll).ToArray());
             Assert.Null(m_manager.GetDependenciesByGroup(DbGroup.Fundae));
             Assert.Single(m_manager.GetTablesByGroup(DbGroup.Employees));
             Assert.Equal(2, m_manager.GetTablesByGroup(DbGroup.System).Count());
         }
     }
 
+    /// <summary>
+    /// Runs what is posted to it at once, on the poster's thread.
+    /// </summary>
+    internal class InlineSynchronizationContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object state)
+        {
+            d(state);
+        }
+    }
+
     public class MariaDbSchemaManagerTests : SchemaManagerTests
     {
-        public MariaDbSchemaManagerTests() : base(ServerType.MySql)
+        public MariaDbSchemaManagerTests() : base(ServerType.MySql, new TestDbManager())
         {
+        }
+    }
+
+    public class PostgreSqlSchemaManagerTests : SchemaManagerTests
+    {
+        public PostgreSqlSchemaManagerTests() : base(ServerType.PostgreSQL, new TestDbManagerWithProcedures())
+        {
+        }
+
+        private long Count(string catalog, string nameColumn, string name)
+        {
+            return NSIDBProvider.GetNSIDB(ServerType.PostgreSQL.ToString()).Scalar("SELECT COUNT(*) FROM " + catalog + " WHERE " + nameColumn + " = '" + (name + m_company).ToLower() + "'");
+        }
+
+        [Fact]
+        public void UpgradeRefreshesAndDropsProceduresAndScripts()
+        {
+            CreateCompanyAtVersion1();
+            Assert.True(IDB.NonQuery("CREATE PROCEDURE PR_VIEJO" + m_company + "() LANGUAGE SQL AS $$ SELECT 1 $$"));
+
+            Assert.True(m_manager.UpdateDatabase(), IDB.Err.Description);
+
+            AssertUpgradedToVersion1_1();
+            Assert.Equal(1, Count("pg_proc", "proname", "PR_ALTA"));
+            Assert.Equal(0, Count("pg_proc", "proname", "PR_VIEJO"));
+            Assert.Equal(1, Count("information_schema.views", "table_name", "V_EMPLEADOS"));
+
+            IDB transaction = IDB.Create();
+            Assert.True(m_manager.DropProcedures(m_company, transaction));
+            Assert.True(m_manager.DropScripts(m_company, transaction));
+            Assert.True(transaction.CommitTransaction());
+            Assert.Equal(0, Count("pg_proc", "proname", "PR_ALTA"));
+            Assert.Equal(0, Count("information_schema.views", "table_name", "V_EMPLEADOS"));
         }
     }
 }

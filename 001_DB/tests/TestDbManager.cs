@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using BD;
+using DB.Clases;
 
 namespace DB.Tests
 {
@@ -38,7 +39,7 @@ namespace DB.Tests
     /// DEPTOS is renamed DEPARTAMENTOS, CENTROS is new and VIEJA is dropped. PARAMETROS is a system
     /// table that gains Valor.
     /// </summary>
-    internal class TestDbManager : DbManagerBase
+    public class TestDbManager : DbManagerBase
     {
         public static DBColumn Column(string name, double version, bool key = false)
         {
@@ -58,6 +59,81 @@ namespace DB.Tests
                 .Named(new DBTableName("DEPTOS", 1.00), new DBTableName("DEPARTAMENTOS", 1.10)));
             m_tables.Add(new TestTable("CENTROS", DbGroup.Centre, Column("Codigo", 1.10, true)));
             m_tables.Add(new TestTable("VIEJA", DbGroup.Logs, Column("Codigo", 1.00)).ObsoleteIn(1.10));
+        }
+    }
+
+    /// <summary>
+    /// A procedure (or, with a view, a script) of the test's own: "{0}" in its name takes the
+    /// company.
+    /// </summary>
+    internal class TestProcedure : DBStoredProcedure
+    {
+        public TestProcedure(string name, double version, bool isObsolete = false, double obsoletedInVersion = 0) : base(name, version, isObsolete, obsoletedInVersion)
+        {
+        }
+
+        protected override bool CreateStoredProcedure(IDB transaction, string companyID)
+        {
+            return transaction.TransactionalNonQuery("CREATE PROCEDURE " + GetProcedureName(companyID) + "() LANGUAGE SQL AS $$ SELECT 1 $$");
+        }
+
+        public override bool DropStoredProcedure(IDB transaction, string companyID)
+        {
+            return transaction.TransactionalNonQuery("DROP PROCEDURE IF EXISTS " + GetProcedureName(companyID));
+        }
+    }
+
+    internal class TestView : DBScript
+    {
+        public TestView(string name, double version) : base(name, version, false)
+        {
+        }
+
+        protected override bool CreateScript(IDB transaction, string companyID)
+        {
+            return transaction.TransactionalNonQuery("CREATE VIEW " + GetScriptName(companyID) + " AS SELECT 1 AS Uno");
+        }
+
+        public override bool DropScript(IDB transaction, string companyID)
+        {
+            return transaction.TransactionalNonQuery("DROP VIEW IF EXISTS " + GetScriptName(companyID));
+        }
+    }
+
+    internal class TestProcedureFactory : DBStoredProcedureFactory
+    {
+        private readonly IStoredProcedure m_procedure;
+
+        public TestProcedureFactory(IStoredProcedure procedure)
+        {
+            m_procedure = procedure;
+        }
+
+        protected override IStoredProcedure CreatePostgreSQL() => m_procedure;
+
+        protected override IStoredProcedure CreateSQLServer() => m_procedure;
+    }
+
+    internal class TestScriptFactory : DBScriptFactory
+    {
+        protected override IScript CreatePostgreSQL() => new TestView("V_EMPLEADOS{0}", 1.10);
+    }
+
+    /// <summary>
+    /// The manager with procedures and scripts, which only SQL Server and PostgreSQL have:
+    /// PR_ALTA is refreshed in 1.10 and PR_VIEJO dropped; the view V_EMPLEADOS comes in 1.10.
+    /// </summary>
+    internal class TestDbManagerWithProcedures : TestDbManager
+    {
+        protected override void AddStoredProcedures()
+        {
+            m_storedProcedureFactories.Add(new TestProcedureFactory(new TestProcedure("PR_ALTA{0}", 1.10)));
+            m_storedProcedureFactories.Add(new TestProcedureFactory(new TestProcedure("PR_VIEJO{0}", 1.00, true, 1.10)));
+        }
+
+        protected override void AddScripts()
+        {
+            m_scriptFactories.Add(new TestScriptFactory());
         }
     }
 }

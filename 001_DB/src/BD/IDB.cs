@@ -119,6 +119,12 @@ namespace BD
 
         public decimal GetDecimal(string column) => m_db.GetDecimal(column);
 
+        public int FieldCount => m_db.FieldCount;
+
+        public string GetFieldName(int i) => m_db.GetFieldName(i);
+
+        public object GetData(string column) => m_db.GetData(column);
+
         public void CloseReader() => m_db.CloseReader();
 
         #endregion
