@@ -26,6 +26,7 @@ namespace BD
         protected string m_centerLabel;
         protected string m_departmentLabel;
         private bool m_ignoreDefaults;
+        private double m_clientVersion;
 
         public event UpdateDatabaseProgressHandler UpdateDatabaseProgress;
         public event UpdateDatabaseFinishedHandler UpdateDatabaseFinished;
@@ -342,9 +343,8 @@ namespace BD
             var _storedProceduresToDrop = GetStoredProceduresFromFactories(IDB.CurrentServer).Where(procedure => !procedure.IsObsolete);
             for (int _current = 0; _result && _current < _storedProceduresToDrop.Count(); _current++)
             {
-                // Dropping is only done on SQL Server; on PostgreSQL procedures are created here
-                // but never dropped.
-                if (IDB.CurrentServer == ServerType.SqlServer)
+                // Procedures are only dropped on SQL Server and PostgreSQL, where they are created.
+                if (IDB.CurrentServer == ServerType.SqlServer || IDB.CurrentServer == ServerType.PostgreSQL)
                 {
                     _result = _storedProceduresToDrop.ElementAt(_current).DropStoredProcedure(transaction, code);
                 }
@@ -363,9 +363,9 @@ namespace BD
 
             for (int _current = 0; _result && _current < _storedProceduresToCreate.Count(); _current++)
             {
-                // Unlike CreateStoredProcedures, this version path runs only on SQL Server, so
-                // PostgreSQL procedures are not refreshed during an upgrade.
-                if (IDB.CurrentServer == ServerType.SqlServer)
+                // As in CreateStoredProcedures, procedures are only made on SQL Server and
+                // PostgreSQL.
+                if (IDB.CurrentServer == ServerType.SqlServer || IDB.CurrentServer == ServerType.PostgreSQL)
                 {
                     _result = _storedProceduresToCreate.ElementAt(_current).CreateOrUpdateStoredProcedure(transaction, code);
                 }
@@ -541,14 +541,14 @@ namespace BD
 
         /// <summary>
         /// Unlike the create methods, this loop does not stop on a failure: every table is tried,
-        /// and only the last table's result is returned, so an earlier failure can be hidden.
+        /// and the result is false when any of them failed.
         /// </summary>
         public bool DropTables(string companyId, IDB transaction)
         {
             bool _result = true;
             for (int i = 0; i < m_tables.Count; i++)
             {
-                _result = m_tables[i].DropTable(companyId, transaction);
+                _result = m_tables[i].DropTable(companyId, transaction) && _result;
             }
 
             return _result;
@@ -559,7 +559,7 @@ namespace BD
             bool _result = true;
             for (int i = 0; i < listDbTable.Count; i++)
             {
-                _result = listDbTable[i].DropTable(companyId, transaction);
+                _result = listDbTable[i].DropTable(companyId, transaction) && _result;
             }
 
             return _result;
@@ -665,8 +665,8 @@ namespace BD
 
         /// <summary>
         /// Pads stored versions shorter than five characters on the right with zeros, for example
-        /// 1.2 becomes 1.200, matching the padding used when a version is written. Only the last
-        /// Save result is returned.
+        /// 1.2 becomes 1.200, matching the padding used when a version is written. The result is
+        /// false when any Save failed.
         /// </summary>
         public bool FixDatabaseVersionIfNeeded()
         {
@@ -680,7 +680,7 @@ namespace BD
                     _version = _version.PadRight(5, '0');
                     // The company code is quoted by doubling single quotes because it is placed
                     // directly into the filter text.
-                    _result = IDB.Save("EMPRESAS", new string[] { "UltimaVersion" }, new string[] { _version }, string.Format("Codigo='{0}'", companies.GetString("Codigo")?.Replace("'", "''")));
+                    _result = IDB.Save("EMPRESAS", new string[] { "UltimaVersion" }, new string[] { _version }, string.Format("Codigo='{0}'", companies.GetString("Codigo")?.Replace("'", "''"))) && _result;
                 }
             }
 
@@ -756,9 +756,13 @@ namespace BD
         {
             bool _result = true;
             IDB transaction = IDB.Create();
-            // This query is never enumerated, so it has no effect; obsolete procedures are not
-            // dropped here.
-            GetStoredProceduresFromFactories(IDB.CurrentServer).Where(procedure => procedure.IsObsolete && procedure.ObsoletedInVersion > currentVersion );
+            // Procedures made obsolete after the company's version are dropped before the new
+            // ones are made.
+            List<IStoredProcedure> _obsoleteProcedures = GetStoredProceduresFromFactories(IDB.CurrentServer).Where(procedure => procedure.IsObsolete && procedure.ObsoletedInVersion > currentVersion ).ToList();
+            for (int i = 0; _result && i < _obsoleteProcedures.Count; i++)
+            {
+                _result = _obsoleteProcedures[i].DropStoredProcedure(transaction, companyId);
+            }
 
             if (_result)
             {
@@ -782,7 +786,11 @@ namespace BD
         {
             bool _result = true;
             IDB transaction = IDB.Create();
-            GetScriptsFromFactories(IDB.CurrentServer).Where(procedure => procedure.IsObsolete && procedure.ObsoletedInVersion > currentVersion);
+            List<IScript> _obsoleteScripts = GetScriptsFromFactories(IDB.CurrentServer).Where(procedure => procedure.IsObsolete && procedure.ObsoletedInVersion > currentVersion).ToList();
+            for (int i = 0; _result && i < _obsoleteScripts.Count; i++)
+            {
+                _result = _obsoleteScripts[i].DropScript(transaction, companyId);
+            }
 
             if (_result)
             {
@@ -929,9 +937,9 @@ namespace BD
 
                 if (_result)
                 {
-                    // Progress in this pass counts tables from 1 to N out of N. For example, with
-                    // 4 tables the reports are 1/4, 2/4, 3/4 and 4/4.
-                    m_bw?.ReportProgress(0, new UpdateDatabaseProgressEventArgs(_tablesToCreateAlter.Length, i + 1));
+                    // Both passes report against twice the table count, this one first: with 4
+                    // tables the reports are 1/8, 2/8, 3/8 and 4/8.
+                    m_bw?.ReportProgress(0, new UpdateDatabaseProgressEventArgs(_tablesToCreateAlter.Length * 2, i + 1));
                 }
             }
 
@@ -964,10 +972,9 @@ namespace BD
 
                 if (_result)
                 {
-                    // This pass reports against a total of twice the table count: with 4 tables it
-                    // sends 1/8, 3/8, 5/8 and 7/8, so the bar moves back compared with the first
-                    // pass.
-                    m_bw?.ReportProgress(0, new UpdateDatabaseProgressEventArgs(_tablesToCreateAlter.Length * 2, (i * 2) + 1));
+                    // This pass goes on from the first: with 4 tables it sends 5/8, 6/8, 7/8 and
+                    // 8/8.
+                    m_bw?.ReportProgress(0, new UpdateDatabaseProgressEventArgs(_tablesToCreateAlter.Length * 2, _tablesToCreateAlter.Length + i + 1));
                 }
             }
 
@@ -1089,6 +1096,21 @@ namespace BD
             set
             {
                 m_applicationName = value;
+            }
+        }
+
+        /// <summary>
+        /// Version of the client program that works on the database
+        /// </summary>
+        public double ClientVersion
+        {
+            get
+            {
+                return m_clientVersion;
+            }
+            set
+            {
+                m_clientVersion = value;
             }
         }
 

@@ -236,10 +236,12 @@ namespace BD
         {
             string sql = string.Empty;
 
-            // Only MySQL, Oracle and SQL Server have a rename statement. For PostgreSQL the result
-            // is an empty string, and that empty string is still sent as the query.
+            // MySQL, Oracle, SQL Server and PostgreSQL each have their own rename statement.
             switch (IDB.CurrentServer)
             {
+                case ServerType.PostgreSQL:
+                    sql = string.Format("ALTER TABLE {0} RENAME TO {1}", oldName, newName);
+                    break;
                 case ServerType.MySql:
                     sql = string.Format("RENAME TABLE {0} TO {1}", oldName, newName);
                     break;

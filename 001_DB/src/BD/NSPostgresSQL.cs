@@ -224,13 +224,13 @@ namespace BD
 
         public override NSIDB Previous(string table, string idField, string idValue)
         {
-            string query = string.Format("SELECT TOP 1 * FROM {0} WHERE {1} < '{2}' ORDER BY {1} DESC", table, idField, EscapeLiteral(idValue));
+            string query = string.Format("SELECT * FROM {0} WHERE {1} < '{2}' ORDER BY {1} DESC LIMIT 1", table, idField, EscapeLiteral(idValue));
             NSPostgresSQL newDb = new NSPostgresSQL(m_dbSettings);
             newDb.Query(query);
             if (!newDb.HasRows && !newDb.HasErrors)
             {
                 newDb.CloseReader();
-                query = string.Format("SELECT TOP 1 * FROM {0} ORDER BY {1} DESC", table, idField);
+                query = string.Format("SELECT * FROM {0} ORDER BY {1} DESC LIMIT 1", table, idField);
                 newDb.Query(query);
             }
 
@@ -239,13 +239,13 @@ namespace BD
 
         public override NSIDB Previous(string table, string idField, string idValue, string constantKey, string constantValue)
         {
-            string query = string.Format("SELECT TOP 1 * FROM {0} WHERE {1} < '{2}' AND {3} = '{4}' ORDER BY {1} DESC", table, idField, EscapeLiteral(idValue), constantKey, EscapeLiteral(constantValue));
+            string query = string.Format("SELECT * FROM {0} WHERE {1} < '{2}' AND {3} = '{4}' ORDER BY {1} DESC LIMIT 1", table, idField, EscapeLiteral(idValue), constantKey, EscapeLiteral(constantValue));
             NSPostgresSQL newDb = new NSPostgresSQL(m_dbSettings);
             newDb.Query(query);
             if (!newDb.HasRows && !newDb.HasErrors)
             {
                 newDb.CloseReader();
-                query = string.Format("SELECT TOP 1 * FROM {0} WHERE {1} = '{2}' ORDER BY {3} DESC", table, constantKey, EscapeLiteral(constantValue), idField);
+                query = string.Format("SELECT * FROM {0} WHERE {1} = '{2}' ORDER BY {3} DESC LIMIT 1", table, constantKey, EscapeLiteral(constantValue), idField);
                 newDb.Query(query);
             }
 
@@ -254,13 +254,13 @@ namespace BD
 
         public override NSIDB PreviousReport(string table, string idField, string idValue, string idType)
         {
-            string query = string.Format("SELECT TOP 1 * FROM {0} WHERE {1} < '{2}' AND Tipo = '{3}' ORDER BY {1} DESC", table, idField, EscapeLiteral(idValue), EscapeLiteral(idType));
+            string query = string.Format("SELECT * FROM {0} WHERE {1} < '{2}' AND Tipo = '{3}' ORDER BY {1} DESC LIMIT 1", table, idField, EscapeLiteral(idValue), EscapeLiteral(idType));
             NSPostgresSQL newDb = new NSPostgresSQL(m_dbSettings);
             newDb.Query(query);
             if (!newDb.HasRows && !newDb.HasErrors)
             {
                 newDb.CloseReader();
-                query = string.Format("SELECT TOP 1 * FROM {0} WHERE Tipo = '{1}' ORDER BY {2} DESC", table, EscapeLiteral(idType), idField);
+                query = string.Format("SELECT * FROM {0} WHERE Tipo = '{1}' ORDER BY {2} DESC LIMIT 1", table, EscapeLiteral(idType), idField);
                 newDb.Query(query);
             }
 
@@ -274,13 +274,13 @@ namespace BD
 
         public override NSIDB Next(string table, string idField, string idValue)
         {
-            string query = string.Format("SELECT TOP 1 * FROM {0} WHERE {1} >'{2}' ORDER BY {1} ASC", table, idField, EscapeLiteral(idValue));
+            string query = string.Format("SELECT * FROM {0} WHERE {1} >'{2}' ORDER BY {1} ASC LIMIT 1", table, idField, EscapeLiteral(idValue));
             NSPostgresSQL newDb = new NSPostgresSQL(m_dbSettings);
             newDb.Query(query);
             if (!newDb.HasRows && !newDb.HasErrors)
             {
                 newDb.CloseReader();
-                query = string.Format("SELECT TOP 1 * FROM {0} ORDER BY {1} ASC", table, idField);
+                query = string.Format("SELECT * FROM {0} ORDER BY {1} ASC LIMIT 1", table, idField);
                 newDb.Query(query);
             }
 
@@ -289,13 +289,13 @@ namespace BD
 
         public override NSIDB Next(string table, string idField, string idValue, string constantKey, string constantValue)
         {
-            string query = string.Format("SELECT TOP 1 * FROM {0} WHERE {1} > '{2}' AND {3} = '{4}' ORDER BY {1} ASC", table, idField, EscapeLiteral(idValue), constantKey, EscapeLiteral(constantValue));
+            string query = string.Format("SELECT * FROM {0} WHERE {1} > '{2}' AND {3} = '{4}' ORDER BY {1} ASC LIMIT 1", table, idField, EscapeLiteral(idValue), constantKey, EscapeLiteral(constantValue));
             NSPostgresSQL newDb = new NSPostgresSQL(m_dbSettings);
             newDb.Query(query);
             if (!newDb.HasRows && !newDb.HasErrors)
             {
                 newDb.CloseReader();
-                query = string.Format("SELECT TOP 1 * FROM {0} WHERE {1} = '{2}' ORDER BY {3} ASC", table, constantKey, EscapeLiteral(constantValue), idField);
+                query = string.Format("SELECT * FROM {0} WHERE {1} = '{2}' ORDER BY {3} ASC LIMIT 1", table, constantKey, EscapeLiteral(constantValue), idField);
                 newDb.Query(query);
             }
 
@@ -303,13 +303,13 @@ namespace BD
         }
         public override NSIDB NextReport(string table, string idField, string idValue, string idType)
         {
-            string query = string.Format("SELECT TOP 1 * FROM {0} WHERE {1} > '{2}' AND Tipo = '{3}' ORDER BY {1} ASC", table, idField, EscapeLiteral(idValue), EscapeLiteral(idType));
+            string query = string.Format("SELECT * FROM {0} WHERE {1} > '{2}' AND Tipo = '{3}' ORDER BY {1} ASC LIMIT 1", table, idField, EscapeLiteral(idValue), EscapeLiteral(idType));
             NSPostgresSQL newDb = new NSPostgresSQL(m_dbSettings);
             newDb.Query(query);
             if (!newDb.HasRows && !newDb.HasErrors)
             {
                 newDb.CloseReader();
-                query = string.Format("SELECT TOP 1 * FROM {0} WHERE Tipo = '{1}' ORDER BY {2} ASC", table, EscapeLiteral(idType), idField);
+                query = string.Format("SELECT * FROM {0} WHERE Tipo = '{1}' ORDER BY {2} ASC LIMIT 1", table, EscapeLiteral(idType), idField);
                 newDb.Query(query);
             }
 
@@ -325,7 +325,8 @@ namespace BD
                 try
                 {
                     conn.Open();
-                    using (NpgsqlCommand cmd = new NpgsqlCommand(string.Format("INSERT INTO {0} ([{1}]) VALUES ('{2}',@image)", table, string.Join("],[", fields), string.Join("','", data.Select(d => EscapeLiteral(d)).ToArray())), conn))
+                    string query = string.Format("INSERT INTO {0} ([{1}]) VALUES ('{2}',@image)", table, string.Join("],[", fields), string.Join("','", data.Select(d => EscapeLiteral(d)).ToArray()));
+                    using (NpgsqlCommand cmd = new NpgsqlCommand(ParseQuery(ref query), conn))
                     {
                         cmd.Parameters.Add("@image", NpgsqlDbType.Bytea, photo.Length);
                         cmd.Parameters["@image"].Value = photo;
@@ -352,9 +353,10 @@ namespace BD
                     try
                     {
                         conn.Open();
+                        string query = "UPDATE " + table + " SET [" + field + "] = @image " + condition;
                         NpgsqlCommand command =
                                 new NpgsqlCommand(
-                                    "UPDATE " + table + " SET [" + field + "] = @image " + condition,
+                                    ParseQuery(ref query),
                                     conn);
                         command.Parameters.Add("@image", NpgsqlDbType.Bytea, image.Length);
                         command.Parameters["@image"].Value = image;
@@ -640,12 +642,12 @@ namespace BD
 
         public override bool TransactionTableExists(string tableName)
         {
-            return TransactionScalar("SELECT count(name) FROM sysobjects WHERE xtype = 'U' AND name='" + EscapeLiteral(tableName) + "'") > 0;
+            return TransactionScalar("SELECT count(*) FROM information_schema.tables WHERE table_schema = current_schema() AND table_name = '" + EscapeLiteral(tableName.ToLower()) + "'") > 0;
         }
 
         public override bool DatabaseExists(string name)
         {
-            return Scalar("SELECT COUNT(*) FROM sysdatabases WHERE (name = '" + EscapeLiteral(name) + "')") > 0;
+            return Scalar("SELECT COUNT(*) FROM pg_database WHERE (datname = '" + EscapeLiteral(name.ToLower()) + "')") > 0;
         }
 
         public override FieldExist TransactionFieldExist(string table, string field)
