@@ -64,7 +64,7 @@ namespace AutomatedTasks
         private void DoStuff()
         {
             // Load companies.
-            var comps = m_dbManager.LoadCompanies(null);
+            var comps = m_dbManager.LoadCompanies();
             // One timestamp is taken per pass so every company is checked for due reports against
             // the same moment.
             DateTime baseDate = DateTime.Now;
