@@ -1082,8 +1082,9 @@ namespace BD
             get
             {
                 // The comma is replaced with a dot so that cultures using a decimal comma still
-                // store a dot, for example 1,3 becomes 1.3.
-                return CurrentVersion.ToString().Replace(',', '.');
+                // store a dot, for example 1,3 becomes 1.3. A whole version keeps one decimal, so
+                // 1 is written 1.0 and padded to 1.000, not 10000.
+                return CurrentVersion.ToString("0.0##").Replace(',', '.');
             }
         }
 
