@@ -136,4 +136,44 @@ namespace DB.Tests
             m_scriptFactories.Add(new TestScriptFactory());
         }
     }
+
+    /// <summary>
+    /// A program's schema manager at version 1.3, with the view that only PostgreSQL has: the key
+    /// of MOVIMIENTOSDEALMACENDIARIOS gains Linea, STOCK's Cantidad turns from text into a
+    /// number.
+    /// </summary>
+    public class UpgradeDbManager : DbManagerBase
+    {
+        protected override void AddTables1_0()
+        {
+            m_systemTables.Add(new TestTable("EMPRESAS", DbGroup.System, TestDbManager.Column("Codigo", 1.00, true), TestDbManager.Column("UltimaVersion", 1.00)));
+
+            m_tables.Add(new TestTable("MOVIMIENTOSDEALMACENDIARIOS", DbGroup.Employees, TestDbManager.Column("Pedido", 1.0, true), TestDbManager.Column("Linea", 1.3, true), TestDbManager.Column("Texto", 1.0)));
+
+            DBColumn text = TestDbManager.Column("Cantidad", 1.0);
+            text.IsObsolete = true;
+            text.ObsoletedInVersion = 1.3;
+            m_tables.Add(new TestTable("STOCK", DbGroup.Department, TestDbManager.Column("Codigo", 1.0, true), text,
+                new DBColumn("Cantidad", DbType.Int, 0, 1.3) { SubtitutedField = "Cantidad", SubtitutedTable = "STOCK" }));
+        }
+
+        protected override void AddScripts()
+        {
+            m_scriptFactories.Add(new TestScriptFactory());
+        }
+    }
+
+    /// <summary>
+    /// The same manager with UBICACIONES, whose index IX_UBICACION gains Pasillo in 1.3.
+    /// </summary>
+    public class IndexUpgradeDbManager : UpgradeDbManager
+    {
+        protected override void AddTables1_0()
+        {
+            base.AddTables1_0();
+            m_tables.Add(new TestTable("UBICACIONES", DbGroup.Centre,
+                new DBColumn("Almacen", DbType.Text, 10, 1.0) { Indexes = new List<string> { "IX_UBICACION" } },
+                new DBColumn("Pasillo", DbType.Text, 10, 1.3) { Indexes = new List<string> { "IX_UBICACION" } }));
+        }
+    }
 }

@@ -388,7 +388,7 @@ namespace BD
         public bool CreateScripts(string code, IDB transaction)
         {
             bool _result = true;
-            var _scriptsToCreate = GetScriptsFromFactories(IDB.CurrentServer).Where(script => !script.IsObsolete);
+            var _scriptsToCreate = GetScriptsFromFactories(IDB.CurrentServer).Where(script => script != null && !script.IsObsolete);
             for (int _current = 0; _result && _current < _scriptsToCreate.Count(); _current++)
             {
                 if (IDB.CurrentServer == ServerType.SqlServer || IDB.CurrentServer == ServerType.PostgreSQL)
@@ -403,7 +403,7 @@ namespace BD
         public bool DropScripts(string code, IDB transaction)
         {
             bool _result = true;
-            var _scriptsToDrop = GetScriptsFromFactories(IDB.CurrentServer).Where(script => !script.IsObsolete);
+            var _scriptsToDrop = GetScriptsFromFactories(IDB.CurrentServer).Where(script => script != null && !script.IsObsolete);
             // There is no server check here, unlike the script creation path, so drops run on
             // every server type.
             for (int _current = 0; _result && _current < _scriptsToDrop.Count(); _result = _scriptsToDrop.ElementAt(_current).DropScript(transaction, code), _current++) ;
@@ -786,7 +786,7 @@ namespace BD
         {
             bool _result = true;
             IDB transaction = IDB.Create();
-            List<IScript> _obsoleteScripts = GetScriptsFromFactories(IDB.CurrentServer).Where(procedure => procedure.IsObsolete && procedure.ObsoletedInVersion > currentVersion).ToList();
+            List<IScript> _obsoleteScripts = GetScriptsFromFactories(IDB.CurrentServer).Where(procedure => procedure != null && procedure.IsObsolete && procedure.ObsoletedInVersion > currentVersion).ToList();
             for (int i = 0; _result && i < _obsoleteScripts.Count; i++)
             {
                 _result = _obsoleteScripts[i].DropScript(transaction, companyId);

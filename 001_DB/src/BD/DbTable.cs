@@ -678,8 +678,6 @@ namespace BD
                 // PadLeft(24) followed by Substring(0, 24) keeps the first 24 characters, and Trim
                 // removes the padding from short names. Example: "ORDERS" pads to 24, then trims
                 // back to "ORDERS". A 30-character name loses its last 6 characters.
-                // CreateConstraint cuts at 30, so the two can give different names for the same
-                // table.
                 command.Append("CONSTRAINT PK_" + m_tableName.PadLeft(24).Substring(0, 24).Trim() + companyId + " PRIMARY KEY (");
                 command.Append(string.Join(", ", primaryKey.ToArray()));
                 command.Append(")");
@@ -852,19 +850,12 @@ namespace BD
                 return true;
             }
 
-            // The old key is dropped outside the transaction, and its result is ignored, so a key
-            // that does not exist does not stop the rebuild. This drop does not roll back with the
-            // transaction.
-            DropConstraintOnly(companyId, null);
             return CreateConstraint(companyId, transaction);
         }
 
         private bool DropConstraintOnly(string companyId, IDB transaction)
         {
-            // This name is not cut to 24 or 30 characters, unlike the names made by
-            // BuildCreationQuery and CreateConstraint. For long table names it does not match the
-            // constraint that was created.
-            string constraintName = "PK_" + m_tableName + companyId;
+            string constraintName = "PK_" + m_tableName.PadLeft(24).Substring(0, 24).Trim() + companyId;
             string sql;
             bool success;
 
@@ -944,9 +935,7 @@ namespace BD
         private bool CreateConstraint(string companyId, IDB transaction)
         {
             bool success = true;
-            // CreateConstraint cuts the name at 30 characters, while BuildCreationQuery cuts at
-            // 24. The prefix is the first 30 characters of the table name.
-            string constraintName = "PK_" + m_tableName.PadLeft(30).Substring(0, 30).Trim() + companyId;
+            string constraintName = "PK_" + m_tableName.PadLeft(24).Substring(0, 24).Trim() + companyId;
 
             string[] primaryKeyCols = this.m_columns
                                             .Where(column => column.IsPrimaryKey && !column.IsObsolete)
@@ -1154,6 +1143,10 @@ namespace BD
                     // MySQL already changed the type with CHANGE in ChangeColumnName. It returns
                     // early so the update methods still run around it.
                     return true;
+                case ServerType.PostgreSQL:
+                    string type = GetPostgreSQLDataTypeDescription(column.DataType, column.Length);
+                    success = ExecuteQuery(transaction, string.Format("ALTER TABLE {0}{1} ALTER COLUMN {2} TYPE {3} USING {2}::{3}", m_tableName, companyId, column.Name, type));
+                    break;
                 default:
                     throw new System.NotSupportedException("Database engine not supported");
             }
@@ -1410,10 +1403,7 @@ namespace BD
             // Para cada indice obtenemos el nombre de las columnas lo los creamos
             for (int i = 0; success && i < indices.Count; ++i)
             {
-                // Index columns are taken from every non-obsolete column, not only the active
-                // list. Creating from an older version can therefore name columns that the table
-                // does not have yet.
-                string[] indexColumns = m_columns.Where(column => column.IsIndex && !column.IsObsolete && column.Indexes.Contains(indices[i])).Select(column => column.Name).ToArray();
+                string[] indexColumns = activeColumns.Where(column => column.IsIndex && column.Indexes.Contains(indices[i])).Select(column => column.Name).ToArray();
                 success = this.CreateIndex(companyId, indices[i], indexColumns, transaction);
             }
 

@@ -391,7 +391,7 @@ namespace BD
             {
                 m_transactionCnn = new SqlConnection(connectionString);
                 m_transactionCnn.Open();
-                m_transaction = m_transactionCnn.BeginTransaction(m_transactionIsolationLevel);
+                m_transaction = m_transactionCnn.BeginTransaction(IsolationLevel.ReadCommitted);
             }
         }
 
