@@ -50,6 +50,8 @@ namespace DB.Tests
         {
             Assert.Equal(m_settings.DbServerType, m_db.CurrentServer);
             Assert.Throws<DBIDNotExistException>(() => NSIDBProvider.GetNSIDB("not registered"));
+            Assert.Throws<ArgumentNullException>(() => NSIDBProvider.GetDbSettings(null));
+            NSIDBProvider.AddNSIDBConfig(m_settings);
 
             foreach (ServerType serverType in new[] { ServerType.SqlServer, ServerType.Oracle, ServerType.MySql, ServerType.Access, ServerType.SQLite, ServerType.PostgreSQL })
             {
@@ -63,7 +65,7 @@ namespace DB.Tests
         [Fact]
         public void PlainSqlRunsAndReadsTheRows()
         {
-            Assert.True(m_db.NonQuery("INSERT INTO " + m_table + " (Codigo, Nombre, Cantidad, Importe) VALUES ('A1', 'Ana', 7, 12.50)"));
+            Assert.True(m_db.NonQuery("INSERT INTO " + m_table + " (Codigo, Nombre, Cantidad, Importe) VALUES ('A1', 'Ana [A]', 7, 12.50)"));
             Assert.True(m_db.NonQuery("INSERT INTO " + m_table + " (Codigo) VALUES ('A2')"));
             Assert.Equal(2, Count());
 
@@ -72,7 +74,7 @@ namespace DB.Tests
             Assert.True(m_db.HasRows);
             Assert.True(m_db.Read());
             Assert.Equal("A1", m_db.GetString("Codigo"));
-            Assert.Equal("Ana", m_db.GetString("Nombre"));
+            Assert.Equal("Ana [A]", m_db.GetString("Nombre"));
             Assert.Equal(7, m_db.GetInt("Cantidad"));
             Assert.Equal(7L, m_db.GetLong("Cantidad"));
             Assert.Equal(12.50m, m_db.GetDecimal("Importe"));
@@ -231,8 +233,10 @@ namespace DB.Tests
             Assert.True(m_db.ModifyFaceInDB(m_table, "Foto", "WHERE Codigo = 'A2'", PngBytes(5)), m_db.Err.Description);
             Assert.Equal(5, PhotoWidth("A2"));
 
+            // The table is named through the company placeholder: T followed by the company.
+            m_settings.CompanyId = m_table.Substring(1);
             NSIDB transaction = NSIDBProvider.GetNSIDB(m_settings.Id);
-            Assert.True(transaction.TransactionalPictureBoxToBD(NewImage(6), m_table, "Foto", "WHERE Codigo = 'A1'"), transaction.Err.Description);
+            Assert.True(transaction.TransactionalPictureBoxToBD(NewImage(6), "T[c]", "Foto", "WHERE Codigo = 'A1'"), transaction.Err.Description);
             Assert.True(transaction.CommitTransaction());
             Assert.Equal(6, PhotoWidth("A1"));
         }

@@ -113,11 +113,12 @@ namespace DB.Tests
             Assert.Contains(m_company, m_manager.LoadCompanies());
             Assert.Equal(m_manager.GetAllDependencies(), m_manager.LoadAllTables()[m_company]);
 
+            Assert.True(m_manager.DropTable(m_company, null, m_manager.GetTablesByGroup(DbGroup.Centre).Single()), IDB.Err.Description);
+            Assert.False(TableExists("CENTROS" + m_company));
             transaction = IDB.Create();
             Assert.True(m_manager.DropTables(m_company, transaction));
             Assert.True(transaction.CommitTransaction());
             Assert.False(TableExists("EMPLEADOS" + m_company));
-            Assert.False(TableExists("CENTROS" + m_company));
         }
 
         [Fact]
@@ -233,6 +234,23 @@ namespace DB.Tests
             Assert.True(transaction.CommitTransaction());
             Assert.Equal(0, Count("pg_proc", "proname", "PR_ALTA"));
             Assert.Equal(0, Count("information_schema.views", "table_name", "V_EMPLEADOS"));
+        }
+
+        [Fact]
+        public void ABackgroundSystemTablesUpdateThatThrowsKeepsItsError()
+        {
+            ManualResetEventSlim finished = new ManualResetEventSlim();
+            m_manager.UpdateDatabaseFinished += (sender, e) => finished.Set();
+            // The server is down: the driver throws on connecting.
+            DbSettings settings = NSIDBProvider.DbSettings.Single();
+            settings.ServerAddress = "127.0.0.1,1";
+
+            m_manager.UpdateVersion(null, 1.00);
+
+            bool ended = finished.Wait(TimeSpan.FromMinutes(1));
+            settings.ServerAddress = "127.0.0.1";
+            Assert.True(ended);
+            Assert.Contains("LaunchSystemTablesUpdate", IDB.Err.Description);
         }
     }
 }

@@ -5,7 +5,7 @@ using Xunit;
 namespace DB.Tests
 {
     /// <summary>
-    /// A company made at version 1.0 by the program's own manager, then upgraded to its 1.3.
+    /// A company made at version 1.0 by the program's own manager, then upgraded to its 2.0.
     /// </summary>
     public abstract class SchemaUpgradeTests : IDisposable
     {
@@ -35,6 +35,11 @@ namespace DB.Tests
         protected void Upgrade()
         {
             Assert.True(m_manager.UpdateVersionSynchronous(m_company, 1.0), IDB.Err.Description);
+            using (IDB idb = IDB.Create("SELECT UltimaVersion FROM EMPRESAS WHERE Codigo = '" + m_company + "'"))
+            {
+                Assert.True(idb.Read());
+                Assert.Equal("2.000", idb.GetString("UltimaVersion"));
+            }
         }
     }
 
@@ -56,13 +61,14 @@ namespace DB.Tests
         }
 
         [Fact]
-        public void ARetypedColumnKeepsItsValueAsANumber()
+        public void RetypedAndRenamedColumnsKeepTheirValues()
         {
-            Assert.True(IDB.Save("STOCK" + m_company, new[] { "Codigo", "Cantidad" }, new[] { "S1", "42" }), IDB.Err.Description);
+            Assert.True(IDB.Save("STOCK" + m_company, new[] { "Codigo", "Cantidad", "Texto" }, new[] { "S1", "42", "caja" }), IDB.Err.Description);
 
             Upgrade();
 
             Assert.Equal(43, NSIDBProvider.GetNSIDB(ServerType.PostgreSQL.ToString()).Scalar("SELECT Cantidad + 1 FROM STOCK" + m_company));
+            Assert.Equal(1, NSIDBProvider.GetNSIDB(ServerType.PostgreSQL.ToString()).Scalar("SELECT COUNT(*) FROM STOCK" + m_company + " WHERE Descripcion = 'caja'"));
         }
     }
 

@@ -138,9 +138,9 @@ namespace DB.Tests
     }
 
     /// <summary>
-    /// A program's schema manager at version 1.3, with the view that only PostgreSQL has: the key
-    /// of MOVIMIENTOSDEALMACENDIARIOS gains Linea, STOCK's Cantidad turns from text into a
-    /// number.
+    /// A program's schema manager at version 2.0, with the view that only PostgreSQL has: in 1.3
+    /// the key of MOVIMIENTOSDEALMACENDIARIOS gains Linea, STOCK's Cantidad turns from text into a
+    /// number; in 2.0 STOCK's Texto is renamed Descripcion.
     /// </summary>
     public class UpgradeDbManager : DbManagerBase
     {
@@ -153,8 +153,12 @@ namespace DB.Tests
             DBColumn text = TestDbManager.Column("Cantidad", 1.0);
             text.IsObsolete = true;
             text.ObsoletedInVersion = 1.3;
-            m_tables.Add(new TestTable("STOCK", DbGroup.Department, TestDbManager.Column("Codigo", 1.0, true), text,
-                new DBColumn("Cantidad", DbType.Int, 0, 1.3) { SubtitutedField = "Cantidad", SubtitutedTable = "STOCK" }));
+            DBColumn oldName = TestDbManager.Column("Texto", 1.0);
+            oldName.IsObsolete = true;
+            oldName.ObsoletedInVersion = 2.0;
+            m_tables.Add(new TestTable("STOCK", DbGroup.Department, TestDbManager.Column("Codigo", 1.0, true), text, oldName,
+                new DBColumn("Cantidad", DbType.Int, 0, 1.3) { SubtitutedField = "Cantidad", SubtitutedTable = "STOCK" },
+                new DBColumn("Descripcion", DbType.Text, 10, 2.0) { SubtitutedField = "Texto", SubtitutedTable = "STOCK" }));
         }
 
         protected override void AddScripts()

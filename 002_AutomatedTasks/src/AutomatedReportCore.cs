@@ -105,7 +105,7 @@ namespace AutomatedTasks
         /// Write exception to centralized log.
         /// </summary>
         /// <param name="e">Exception.</param>
-        private static void WriteError(Exception e)
+        internal static void WriteError(Exception e)
         {
             // Check if there was any exception.
             if (e != null)

@@ -1,6 +1,7 @@
 using BD;
 using ExtensionMethods;
 using System;
+using System.Collections.Generic;
 using System.Text;
 using System.Threading;
 using ZkTimeEnterprise;
@@ -46,15 +47,18 @@ namespace AutomatedTasks
         {
             UserInfo.Root = true;
 
-            // The flag is checked only once per cycle, so stopping can take up to a minute to be
-            // seen.
+            // The flag is checked only once per cycle, so stopping can take up to a minute, or
+            // until a longer pass ends, to be seen.
             while (!m_stop)
             {
                 // Run do stuff.
-                System.Threading.Tasks.Task.Run(() => DoStuff());
+                System.Threading.Tasks.Task pass = System.Threading.Tasks.Task.Run(() => DoStuff());
 
                 // Sleep minute.
                 Thread.Sleep(60000);
+
+                // A pass that takes longer than the minute is waited for, so two never run at once.
+                pass.Wait();
             }
         }
 
@@ -63,8 +67,18 @@ namespace AutomatedTasks
         /// </summary>
         private void DoStuff()
         {
-            // Load companies.
-            var comps = m_dbManager.LoadCompanies();
+            // Load companies. A failure, such as a database that can't be reached, is logged and
+            // ends the pass.
+            List<string> comps;
+            try
+            {
+                comps = m_dbManager.LoadCompanies();
+            }
+            catch (Exception ex)
+            {
+                AutomatedReportCore.WriteError(ex);
+                return;
+            }
             // One timestamp is taken per pass so every company is checked for due reports against
             // the same moment.
             DateTime baseDate = DateTime.Now;

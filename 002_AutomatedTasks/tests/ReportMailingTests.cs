@@ -117,6 +117,20 @@ namespace AutomatedTasks.Tests
             return m_smtp.WaitFor(count + 1, TimeSpan.FromSeconds(3));
         }
 
+        /// <summary>
+        /// The core's first log entry whose message has the text, once it is written
+        /// </summary>
+        private static EventLogEntry LogEntry(string text)
+        {
+            EventLogEntry entry = null;
+            for (Stopwatch watch = Stopwatch.StartNew(); entry == null && watch.Elapsed < TimeSpan.FromSeconds(30); Thread.Sleep(200))
+            {
+                entry = new EventLog(LOG_NAME).Entries.Cast<EventLogEntry>().FirstOrDefault(e => e.Message.Contains(text));
+            }
+
+            return entry;
+        }
+
         private static void AssertReportMail((string[] Recipients, string Raw) mail, string[] recipients, string subject, string code)
         {
             Assert.Equal(recipients, mail.Recipients);
@@ -157,15 +171,44 @@ namespace AutomatedTasks.Tests
             Assert.Single(mails);
             AssertReportMail(mails[0], new[] { "eva@example.com" }, "Ventas", "DIARIO");
 
-            EventLogEntry entry = null;
-            for (Stopwatch watch = Stopwatch.StartNew(); entry == null && watch.Elapsed < TimeSpan.FromSeconds(30); Thread.Sleep(200))
-            {
-                entry = new EventLog(LOG_NAME).Entries.Cast<EventLogEntry>().FirstOrDefault(e => e.Message.Contains("Report ROTO of company " + failing));
-            }
-
+            EventLogEntry entry = LogEntry("Report ROTO of company " + failing);
             Assert.NotNull(entry);
             Assert.Equal(EventLogEntryType.Error, entry.EntryType);
             Assert.Contains(missingTable.ToLower(), entry.Message.ToLower());
+        }
+
+        [Fact]
+        public void CompaniesThatCantBeLoadedAreLogged()
+        {
+            // The server is down: the driver throws on connecting.
+            DbSettings settings = NSIDBProvider.DbSettings.Single();
+            settings.ServerAddress = "127.0.0.1,1";
+
+            Start();
+            EventLogEntry entry = LogEntry("LoadCompanies");
+            settings.ServerAddress = "127.0.0.1";
+
+            Assert.NotNull(entry);
+            Assert.Equal(EventLogEntryType.Error, entry.EntryType);
+        }
+
+        [Fact]
+        public void APassLongerThanAMinuteEndsBeforeTheNextStarts()
+        {
+            // The first pass's three reports take 63 s; the next pass has a report of the minute after.
+            string company = AddCompany();
+            foreach (string code in new[] { "LENTO1", "LENTO2", "LENTO3" })
+            {
+                AddReport(company, code, code, "ana@example.com", m_due, "SELECT 1 AS \"Uno\" FROM pg_sleep(21)");
+            }
+
+            AddReport(company, "SIGUIENTE", "SIGUIENTE", "eva@example.com", DateTime.Now.AddMinutes(1).ToString("HH:mm"), Query);
+
+            Start();
+            List<(string[] Recipients, string Raw)> mails = m_smtp.WaitFor(4, TimeSpan.FromSeconds(100));
+
+            Assert.Equal(4, mails.Count);
+            Assert.Contains("SIGUIENTE.csv", mails[3].Raw);
         }
 
         public void Dispose()

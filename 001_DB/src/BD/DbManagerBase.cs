@@ -831,13 +831,13 @@ namespace BD
         {
             bool _result = true;
 
-            if (((UpdateTableArguments)e.Argument).CompanyId == null)
+            try
             {
-                _result = LaunchSystemTablesUpdate(((UpdateTableArguments)e.Argument).CurrentVerion);
-            }
-            else
-            {
-                try
+                if (((UpdateTableArguments)e.Argument).CompanyId == null)
+                {
+                    _result = LaunchSystemTablesUpdate(((UpdateTableArguments)e.Argument).CurrentVerion);
+                }
+                else
                 {
                     _result = LaunchCompanyTablesUpdate(((UpdateTableArguments)e.Argument).CompanyId, ((UpdateTableArguments)e.Argument).CurrentVerion);
                     if (_result)
@@ -850,11 +850,11 @@ namespace BD
                         _result = LaunchScriptsUpdate(((UpdateTableArguments)e.Argument).CompanyId, ((UpdateTableArguments)e.Argument).CurrentVerion);
                     }
                 }
-                catch (Exception error)
-                {
-                    _result = false;
-                    IDB.Err.Description = error.Message + "\n\n" + error.StackTrace;
-                }
+            }
+            catch (Exception error)
+            {
+                _result = false;
+                IDB.Err.Description = error.Message + "\n\n" + error.StackTrace;
             }
 
             if (!_result)

@@ -775,11 +775,12 @@ namespace BD
                         m_tableName == columnstoAdd[i].SubtitutedTable ||
                         fieldExist != FieldExist.Exist)
                     {
-                        // When the column already exists and names a field it replaces, it is
-                        // renamed or moved, but only if that field still exists. A failed
-                        // existence check, or a field that is gone, leaves it as it is.
+                        // When the column names a field it replaces, and either the column or
+                        // that field is in the table, it is renamed or moved, but only if that
+                        // field still exists. A failed existence check, or a field that is gone,
+                        // leaves it as it is.
                         if (!string.IsNullOrEmpty(columnstoAdd[i].SubtitutedField) &&
-                             fieldExist == FieldExist.Exist)
+                             (fieldExist == FieldExist.Exist || transaction.TransactionFieldExist(m_tableName + companyId, columnstoAdd[i].SubtitutedField) == FieldExist.Exist))
                         {
                             if (transaction.TransactionFieldExist(m_tableName + companyId, columnstoAdd[i].SubtitutedField) != FieldExist.NotExist)
                             {
@@ -955,24 +956,26 @@ namespace BD
 
         private bool CreateColumn(string companyId, IDB transaction, DBColumn column)
         {
-            bool success;
+            bool success = true;
 
             string sql = String.Format("ALTER TABLE {0}{1} ADD {2} {3}", m_tableName, companyId, column.Name, GetDataTypeDescription(column));
 
-            // The result of BeforeUpdateMethod is overwritten by the ALTER below, so a failure
-            // there does not stop the column from being added.
+            // A failure of BeforeUpdateMethod stops the column from being added.
             if (column.BeforeUpdateMethod != null)
             {
                 success = column.BeforeUpdateMethod(companyId, transaction);
             }
 
-            if (transaction == null)
+            if (success)
             {
-                success = IDB.NonQuery(sql);
-            }
-            else
-            {
-                success = transaction.TransactionalNonQuery(sql);
+                if (transaction == null)
+                {
+                    success = IDB.NonQuery(sql);
+                }
+                else
+                {
+                    success = transaction.TransactionalNonQuery(sql);
+                }
             }
 
             if (column.AfterUpdateMethod != null && success)
@@ -1043,6 +1046,7 @@ namespace BD
                     break;
                 case ServerType.Oracle:
                 case ServerType.Access:
+                case ServerType.PostgreSQL:
                     sql = String.Format("ALTER TABLE {0}{1} RENAME COLUMN {2} TO {3}", m_tableName, companyId, column.SubtitutedField, column.Name);
                     break;
                 case ServerType.MySql:
@@ -1481,9 +1485,14 @@ namespace BD
         public bool DropTable(string companyId, IDB transaction)
         {
             bool success = true;
-            // The existence check is called on the transaction, so a null transaction throws
-            // before the branch below it.
-            if (transaction.TransactionTableExists(m_tableName + companyId))
+            bool exists;
+            // Without a transaction, the existence check runs on a connection of its own.
+            using (IDB check = IDB.Create())
+            {
+                exists = (transaction ?? check).TransactionTableExists(m_tableName + companyId);
+            }
+
+            if (exists)
             {
                 if (transaction == null)
                 {

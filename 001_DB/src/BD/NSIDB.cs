@@ -591,7 +591,8 @@ namespace BD
                     break;
 
                 case ServerType.MySql:
-                    Query("SHOW TABLES LIKE '" + tableName.Replace("'", "''") + "'", true);
+                    // An underscore is a wildcard of LIKE, so it is escaped to match only itself.
+                    Query("SHOW TABLES LIKE '" + tableName.Replace("'", "''").Replace("_", "\\_") + "'", true);
                     exists = HasRows;
                     CloseReader();
                     break;

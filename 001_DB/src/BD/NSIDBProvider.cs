@@ -181,9 +181,14 @@ namespace BD
             m_semaphore.EnterReadLock();
 
             DbSettings settings;
-            m_databases.TryGetValue(dbId, out settings);
-
-            m_semaphore.ExitReadLock();
+            try
+            {
+                m_databases.TryGetValue(dbId, out settings);
+            }
+            finally
+            {
+                m_semaphore.ExitReadLock();
+            }
 
             return settings;
         }

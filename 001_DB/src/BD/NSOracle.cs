@@ -99,6 +99,10 @@ namespace BD
                     connectionString =
                         String.Format("SERVER = (DESCRIPTION = (ADDRESS_LIST = (ADDRESS = (PROTOCOL = TCP)(HOST = {0})(PORT = {1})))(CONNECT_DATA =(SERVICE_NAME = {2})));" +
                         "User ID={3};Password={4};Min Pool Size=10;Connection Lifetime=120", adressList[0], adressList[1], database, user, password);
+                else
+                    connectionString =
+                        String.Format("SERVER = (DESCRIPTION = (ADDRESS_LIST = (ADDRESS = (PROTOCOL = TCP)(HOST = {0})(PORT = {1})))(CONNECT_DATA =(SERVICE_NAME = {2})));" +
+                        "User ID={3};Password={4};Min Pool Size=10;Connection Lifetime=120", adressList[0], "1521", database, user, password);
             }
             return connectionString;
         }
@@ -169,6 +173,7 @@ namespace BD
             long resultValue = -1;
             try
             {
+                ParseQuery(ref Query, false);
                 if (!IsOpen())
                 {
                     m_cnn = new OracleConnection(connectionString);
@@ -610,13 +615,13 @@ namespace BD
                     return TransactionalNonQuery(query, retries += 1);
                 }
                 Err.Code = ex.Code.ToString();
-                Err.Description = string.Format("Query: {2}{0}/r/nOracle Error: {2}{1}", query, ex.Message, (char)13);
+                Err.Description = string.Format("Query: {2}{0}\r\nOracle Error: {2}{1}", query, ex.Message, (char)13);
                 HasErrors = true;
             }
             catch (InvalidOperationException ex)
             {
                 Err.Code = "-1";
-                Err.Description = string.Format("Query: {2}{0}/r/nOracle Error: {2}{1}", query, ex.Message, (char)13);
+                Err.Description = string.Format("Query: {2}{0}\r\nOracle Error: {2}{1}", query, ex.Message, (char)13);
                 HasErrors = true;
             }
             return !HasErrors;

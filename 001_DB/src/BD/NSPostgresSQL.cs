@@ -572,7 +572,7 @@ namespace BD
                 m_transaction = m_transactionCnn.BeginTransaction(m_transactionIsolationLevel);
             }
 
-            NpgsqlCommand command = new NpgsqlCommand("UPDATE " + table + " SET " + field + "=@image " + condition,
+            NpgsqlCommand command = new NpgsqlCommand("UPDATE " + table.Replace("[c]", m_companyId) + " SET " + field + "=@image " + condition,
                         (NpgsqlConnection)m_transactionCnn, (NpgsqlTransaction)m_transaction);
 
             MemoryStream ms = new MemoryStream();
@@ -679,11 +679,21 @@ namespace BD
             return true;
         }
 
+        /// <summary>
+        /// Puts the company id in place of [c] and drops the remaining [name] brackets outside of
+        /// string literals.
+        /// </summary>
         string ParseQuery(ref string query)
         {
-            query = query.Replace("[c]", m_companyId);
-            query = query.Replace("[", "");
-            query = query.Replace("]", "");
+            // Split on quotes, the even parts are outside the literals (a doubled quote leaves an
+            // empty part between).
+            string[] parts = query.Replace("[c]", m_companyId).Split('\'');
+            for (int i = 0; i < parts.Length; i += 2)
+            {
+                parts[i] = parts[i].Replace("[", "").Replace("]", "");
+            }
+
+            query = string.Join("'", parts);
             return query;
         }
 

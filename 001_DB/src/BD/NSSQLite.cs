@@ -389,10 +389,11 @@ namespace BD
                 if (!useTransaction)
                 {
                     m_cnn = new SQLiteConnection(connectionString);
-                    SQLiteCommand dbcmd = new SQLiteCommand(query, (SQLiteConnection)m_cnn);
-                    m_cnn.Open();
-                    m_dr = dbcmd.ExecuteReader(CommandBehavior.CloseConnection);
-                    dbcmd.Dispose();
+                    using (SQLiteCommand dbcmd = new SQLiteCommand(query, (SQLiteConnection)m_cnn))
+                    {
+                        m_cnn.Open();
+                        m_dr = dbcmd.ExecuteReader(CommandBehavior.CloseConnection);
+                    }
                 }
                 else
                 {
@@ -420,6 +421,12 @@ namespace BD
                 Err.Code = "-1";
                 Err.Description = string.Format("Query: {2}{0}\r\nSQLite error: {2}{1}", query, ioe.Message, '\r');
                 HasErrors = true;
+            }
+
+            // A query that failed outside a transaction gives no reader to close its connection.
+            if (HasErrors && !useTransaction)
+            {
+                CloseConnection(false);
             }
         }
 
@@ -662,9 +669,9 @@ namespace BD
             return true;
         }
 
-        private static string connectionString = string.Empty;
+        private string connectionString = string.Empty;
 
-        public static string ConnectionString
+        public string ConnectionString
         {
             get => connectionString;
             set => connectionString = value;
