@@ -195,11 +195,17 @@ namespace AutomatedTasks.Tests
         [Fact]
         public void APassLongerThanAMinuteEndsBeforeTheNextStarts()
         {
-            // The first pass's three reports take 63 s; the next pass has a report of the minute after.
+            // The first pass's three reports take 63 s; the next pass has a report of the minute after,
+            // still due when it starts after the first pass.
             string company = AddCompany();
+            if (DateTime.Now.Second >= 40)
+            {
+                Thread.Sleep(TimeSpan.FromSeconds(61 - DateTime.Now.Second));
+            }
+
             foreach (string code in new[] { "LENTO1", "LENTO2", "LENTO3" })
             {
-                AddReport(company, code, code, "ana@example.com", m_due, "SELECT 1 AS \"Uno\" FROM pg_sleep(21)");
+                AddReport(company, code, code, "ana@example.com", DateTime.Now.ToString("HH:mm"), "SELECT 1 AS \"Uno\" FROM pg_sleep(21)");
             }
 
             AddReport(company, "SIGUIENTE", "SIGUIENTE", "eva@example.com", DateTime.Now.AddMinutes(1).ToString("HH:mm"), Query);
