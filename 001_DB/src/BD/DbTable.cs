@@ -968,14 +968,7 @@ namespace BD
 
             if (success)
             {
-                if (transaction == null)
-                {
-                    success = IDB.NonQuery(sql);
-                }
-                else
-                {
-                    success = transaction.TransactionalNonQuery(sql);
-                }
+                success = ExecuteQuery(transaction, sql);
             }
 
             if (column.AfterUpdateMethod != null && success)
