@@ -129,13 +129,13 @@ namespace BD
             {
                 CloseConnection(true);
                 Err.Code = ex.ErrorCode.ToString();
-                Err.Description = string.Format("Query: {2}{0} Oracle Error: {2}{1}", Query, ex.Message, (char)13);
+                Err.Description = string.Format("Query: {2}{0} Oracle Error: {2}{1}", Query, ex.Message, '\r');
             }
             catch (InvalidOperationException ex)
             {
                 CloseConnection(true);
                 Err.Code = "-1";
-                Err.Description = string.Format("Query: {2}{0} Oracle Error: {2}{1}", Query, ex.Message, (char)13);
+                Err.Description = string.Format("Query: {2}{0} Oracle Error: {2}{1}", Query, ex.Message, '\r');
             }
             return false;
         }
@@ -163,7 +163,7 @@ namespace BD
             {
                 Err.Code = "-1";
                 var safeConnectionString = Regex.Replace(connectionString ?? string.Empty, "Password=[^;]*", "Password=*****", RegexOptions.IgnoreCase);
-                Err.Description = string.Format("ConnectionString = {0} {2} {1}", safeConnectionString, ex.Message, (char)13);
+                Err.Description = string.Format("ConnectionString = {0} {2} {1}", safeConnectionString, ex.Message, '\r');
             }
             return false;
         }
@@ -192,12 +192,12 @@ namespace BD
             catch (OracleException ex)
             {
                 Err.Code = ex.ErrorCode.ToString();
-                Err.Description = string.Format("Query: {2}{0} Oracle Error: {2}{1}", Query, ex.Message, (char)13);
+                Err.Description = string.Format("Query: {2}{0} Oracle Error: {2}{1}", Query, ex.Message, '\r');
             }
             catch (InvalidOperationException ex)
             {
                 Err.Code = "-1";
-                Err.Description = string.Format("Query: {2}{0} Oracle Error: {2}{1}", Query, ex.Message, (char)13);
+                Err.Description = string.Format("Query: {2}{0} Oracle Error: {2}{1}", Query, ex.Message, '\r');
             }
             CloseConnection(true);
             return resultValue;
@@ -486,13 +486,13 @@ namespace BD
             catch (OracleException ex)
             {
                 Err.Code = ex.ErrorCode.ToString();
-                Err.Description = string.Format("Query: {2}{0} Oracle Error: {2}{1}", query, ex.Message, (char)13);
+                Err.Description = string.Format("Query: {2}{0} Oracle Error: {2}{1}", query, ex.Message, '\r');
                 HasErrors = true;
             }
             catch (InvalidOperationException ex)
             {
                 Err.Code = "-1";
-                Err.Description = string.Format("Query: {2}{0} Oracle Error: {2}{1}", query, ex.Message, (char)13);
+                Err.Description = string.Format("Query: {2}{0} Oracle Error: {2}{1}", query, ex.Message, '\r');
                 HasErrors = true;
             }
         }
@@ -615,13 +615,13 @@ namespace BD
                     return TransactionalNonQuery(query, retries += 1);
                 }
                 Err.Code = ex.Code.ToString();
-                Err.Description = string.Format("Query: {2}{0}\r\nOracle Error: {2}{1}", query, ex.Message, (char)13);
+                Err.Description = string.Format("Query: {2}{0}\r\nOracle Error: {2}{1}", query, ex.Message, '\r');
                 HasErrors = true;
             }
             catch (InvalidOperationException ex)
             {
                 Err.Code = "-1";
-                Err.Description = string.Format("Query: {2}{0}\r\nOracle Error: {2}{1}", query, ex.Message, (char)13);
+                Err.Description = string.Format("Query: {2}{0}\r\nOracle Error: {2}{1}", query, ex.Message, '\r');
                 HasErrors = true;
             }
             return !HasErrors;
@@ -656,7 +656,7 @@ namespace BD
             catch (OracleException ex)
             {
                 Err.Code = ex.ErrorCode.ToString();
-                Err.Description = string.Format("Query: {2}{0}\r\nSql Server Error: {2}{1}", query, ex.Message, (char)13);
+                Err.Description = string.Format("Query: {2}{0}\r\nSql Server Error: {2}{1}", query, ex.Message, '\r');
             }
             catch (InvalidOperationException ex)
             {
@@ -734,13 +734,13 @@ namespace BD
                 catch (OracleException ex)
                 {
                     Err.Code = ex.Code.ToString();
-                    Err.Description = string.Format("Query: {2}{0} Oracle Error: {2}{1}", procedureName, ex.Message, (char)13);
+                    Err.Description = string.Format("Query: {2}{0} Oracle Error: {2}{1}", procedureName, ex.Message, '\r');
                     result = false;
                 }
                 catch (InvalidOperationException ex)
                 {
                     Err.Code = "-1";
-                    Err.Description = string.Format("Query: {2}{0} Oracle Error: {2}{1}", procedureName, ex.Message, (char)13);
+                    Err.Description = string.Format("Query: {2}{0} Oracle Error: {2}{1}", procedureName, ex.Message, '\r');
                     result = false;
                 }
             }
