@@ -79,10 +79,10 @@ namespace BD
                 noErrors = true;
 
             }
-            catch (SQLiteException mscee)
+            catch (SQLiteException sqle)
             {
-                Err.Code = mscee.ErrorCode.ToString();
-                Err.Description = string.Format("Query: {2}{0}\r\nSQLite error: {2}{1}", query, mscee.Message, '\r');
+                Err.Code = sqle.ErrorCode.ToString();
+                Err.Description = string.Format("Query: {2}{0}\r\nSQLite error: {2}{1}", query, sqle.Message, '\r');
             }
             catch (System.InvalidOperationException ioe)
             {
@@ -114,19 +114,19 @@ namespace BD
                     return true;
                 }
             }
-            catch (SQLiteException mscee)
+            catch (SQLiteException sqle)
             {
-                Err.Code = mscee.ErrorCode.ToString();
-                if (mscee.ErrorCode == 1)
+                Err.Code = sqle.ErrorCode.ToString();
+                if (sqle.ErrorCode == 1)
                 {
                     Err.Code = "1";
                 }
-                else if (mscee.ErrorCode == 4060)
+                else if (sqle.ErrorCode == 4060)
                 {
                     Err.Code = "6";
                 }
 
-                Err.Description = mscee.Message;
+                Err.Description = sqle.Message;
             }
             catch (System.Exception e)
             {
@@ -153,11 +153,11 @@ namespace BD
 
                 using (SQLiteCommand dbcmd = new SQLiteCommand(query, (SQLiteConnection)m_cnn))
                 {
-                    object command = dbcmd.ExecuteScalar();
-                    if (command == System.DBNull.Value)
+                    object value = dbcmd.ExecuteScalar();
+                    if (value == System.DBNull.Value)
                         scalarValue = 0;
                     else
-                        scalarValue = System.Convert.ToInt64(command);
+                        scalarValue = System.Convert.ToInt64(value);
 
                     dbcmd.Dispose();
                 }
@@ -410,10 +410,10 @@ namespace BD
 
                 HasErrors = false;
             }
-            catch (SQLiteException mscee)
+            catch (SQLiteException sqle)
             {
-                Err.Code = mscee.ErrorCode.ToString();
-                Err.Description = string.Format("Query: {2}{0}\r\nSQLite error: {2}{1}", query, mscee.Message, '\r');
+                Err.Code = sqle.ErrorCode.ToString();
+                Err.Description = string.Format("Query: {2}{0}\r\nSQLite error: {2}{1}", query, sqle.Message, '\r');
                 HasErrors = true;
             }
             catch (System.InvalidOperationException ioe)
@@ -520,21 +520,21 @@ namespace BD
                     m_transaction = m_transactionCnn.BeginTransaction(IsolationLevel.ReadCommitted);
                 }
 
-                System.Object command;
+                System.Object value;
                 using (SQLiteCommand dbcmd = new SQLiteCommand(query, (SQLiteConnection)m_transactionCnn, (SQLiteTransaction)m_transaction))
                 {
-                    command = dbcmd.ExecuteScalar();
+                    value = dbcmd.ExecuteScalar();
                 }
 
-                if (command == System.DBNull.Value)
+                if (value == System.DBNull.Value)
                     result = 0;
                 else
-                    result = System.Convert.ToInt64(command);
+                    result = System.Convert.ToInt64(value);
             }
-            catch (SQLiteException mscee)
+            catch (SQLiteException sqle)
             {
-                Err.Code = mscee.ErrorCode.ToString();
-                Err.Description = string.Format("Query: {2}{0}\r\nSQLite Error: {2}{1}", query, mscee.Message, '\r');
+                Err.Code = sqle.ErrorCode.ToString();
+                Err.Description = string.Format("Query: {2}{0}\r\nSQLite Error: {2}{1}", query, sqle.Message, '\r');
             }
             catch (System.InvalidOperationException ioe)
             {
