@@ -786,7 +786,7 @@ namespace BD
         {
             bool _result = true;
             IDB transaction = IDB.Create();
-            List<IScript> _obsoleteScripts = GetScriptsFromFactories(IDB.CurrentServer).Where(procedure => procedure != null && procedure.IsObsolete && procedure.ObsoletedInVersion > currentVersion).ToList();
+            List<IScript> _obsoleteScripts = GetScriptsFromFactories(IDB.CurrentServer).Where(script => script != null && script.IsObsolete && script.ObsoletedInVersion > currentVersion).ToList();
             for (int i = 0; _result && i < _obsoleteScripts.Count; i++)
             {
                 _result = _obsoleteScripts[i].DropScript(transaction, companyId);
@@ -1047,10 +1047,7 @@ namespace BD
                 double tablesVersion = VersionableExtensions.MaxVersion(m_tables.Concat(m_systemTables), VersionableExtensions.CurrentVersionSelector);
                 if (m_storedProcedureFactories.Count > 0)
                 {
-                    // The 1.0 starting value is always replaced by Max on the next line, so it has
-                    // no effect.
-                    double storedProceduresFactoryMaxVersion = 1.0;
-                    storedProceduresFactoryMaxVersion = m_storedProcedureFactories.Max((factory) => VersionableExtensions.CurrentVersionSelector(factory.GetStoredProcedure(IDB.CurrentServer)));
+                    double storedProceduresFactoryMaxVersion = m_storedProcedureFactories.Max((factory) => VersionableExtensions.CurrentVersionSelector(factory.GetStoredProcedure(IDB.CurrentServer)));
 
                     if (storedProceduresFactoryMaxVersion > tablesVersion)
                     {
@@ -1060,8 +1057,7 @@ namespace BD
 
                 if (m_scriptFactories.Count > 0)
                 {
-                    double scriptFactoryMaxVersion = 1.0;
-                    scriptFactoryMaxVersion = m_scriptFactories.Max((script) => script.GetScript(IDB.CurrentServer)?.CurrentVersion ?? tablesVersion);
+                    double scriptFactoryMaxVersion = m_scriptFactories.Max((factory) => factory.GetScript(IDB.CurrentServer)?.CurrentVersion ?? tablesVersion);
 
                     if (scriptFactoryMaxVersion > tablesVersion)
                     {
