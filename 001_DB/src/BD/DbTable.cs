@@ -136,11 +136,11 @@ namespace BD
                 // For a column obsoleted after its current version, the obsoletion version is
                 // used. Max throws on an empty list, so the table needs at least one column.
                 double nameVersion = (m_tableNames != null) ? m_tableNames.Max(delegate(DBTableName table) { return table.Version; }) : CreationVersion;
-                double maxColumnVersion = m_columns.Max(delegate(DBColumn table)
+                double maxColumnVersion = m_columns.Max(delegate(DBColumn column)
                 {
-                    return (table.VersionUpperThan(VersionableExtensions.CurrentVersionSelector, table.ObsoletedInVersion, false)) ?
-                        table.CurrentVersion :
-                        table.ObsoletedInVersion;
+                    return (column.VersionUpperThan(VersionableExtensions.CurrentVersionSelector, column.ObsoletedInVersion, false)) ?
+                        column.CurrentVersion :
+                        column.ObsoletedInVersion;
                 });
 
                 // Example: the name changed in 1.10, the newest column is 1.20, and a column was
@@ -1153,45 +1153,45 @@ namespace BD
 
         private bool ChangeOracleColumn(string companyId, IDB transaction, DBColumn column)
         {
-            string sql;
+            string tableName;
             // Oracle cannot always change a column's type in place when it has data. The column is
             // copied to Aux with its current type, dropped, added again with the new type, and
             // filled back through the conversion function. Aux must not already exist in the
             // table.
             string colType = GetDataTypeDescription(column);
 
-            sql = string.Format("{0}{1}", m_tableName, companyId);
+            tableName = string.Format("{0}{1}", m_tableName, companyId);
 
-            string query = string.Format("ALTER TABLE {0} ADD Aux {1}", sql, GetOracleColumnFromDatabase(m_tableName, companyId, column.Name));
+            string query = string.Format("ALTER TABLE {0} ADD Aux {1}", tableName, GetOracleColumnFromDatabase(m_tableName, companyId, column.Name));
             bool success = ExecuteQuery(transaction, query);
 
             if (success)
             {
-                query = string.Format("UPDATE {0} SET Aux = {1}", sql, column.Name);
+                query = string.Format("UPDATE {0} SET Aux = {1}", tableName, column.Name);
                 success = ExecuteQuery(transaction, query);
             }
 
             if (success)
             {
-                query = string.Format("ALTER TABLE {0} DROP COLUMN {1}", sql, column.Name);
+                query = string.Format("ALTER TABLE {0} DROP COLUMN {1}", tableName, column.Name);
                 success = ExecuteQuery(transaction, query);
             }
              
             if (success)
             {
-                query = string.Format("ALTER TABLE {0} ADD {1} {2}", sql, column.Name, colType);
+                query = string.Format("ALTER TABLE {0} ADD {1} {2}", tableName, column.Name, colType);
                 success = ExecuteQuery(transaction, query);
             }
 
             if (success)
             {
-                query = string.Format("UPDATE {0} SET {1} = {2}(Aux)", sql, column.Name, GetOracleColumnChangeFunction(m_tableName, companyId, column.Name, colType));
+                query = string.Format("UPDATE {0} SET {1} = {2}(Aux)", tableName, column.Name, GetOracleColumnChangeFunction(m_tableName, companyId, column.Name, colType));
                 success = ExecuteQuery(transaction, query);
             }
 
             if (success)
             {
-                query = string.Format("ALTER TABLE {0} DROP (Aux)", sql);
+                query = string.Format("ALTER TABLE {0} DROP (Aux)", tableName);
                 success = ExecuteQuery(transaction, query);
             }
 
