@@ -35,21 +35,17 @@ namespace BD
 
         private void ObtainConnectionString(string user, string password, string database, int AuthentificationType, string ServerAddress)
         {
-            string StrConn = string.Empty;
             string[] ServerAddresses = ServerAddress.Split(',');
             ServerAddress = ServerAddresses[0];
             string port = (ServerAddresses.Length == 2 ? ServerAddresses[1] : "5432");
-            StrConn = "Server=" + ServerAddress + "; Port=" + port + "; Database=" + database + "; User Id=" + user + "; Password=" + password + "; Pooling=true;";
-            connectionString = StrConn;
+            connectionString = "Server=" + ServerAddress + "; Port=" + port + "; Database=" + database + "; User Id=" + user + "; Password=" + password + "; Pooling=true;";
         }
         public string ReturnConnectionString(string user, string password, string database, int authentificationType, string serverAddress)
         {
-            string strConn = string.Empty;
             string[] serverAddresses = serverAddress.Split(',');
             serverAddress = serverAddresses[0];
             string port = (serverAddresses.Length == 2 ? serverAddresses[1] : "5432");
-            strConn =  "Server=" + serverAddress + "; Port=" + port + "; Database=" + database + "; User Id=" + user + "; Password=" + password + "; Pooling=true;";
-            return strConn;
+            return "Server=" + serverAddress + "; Port=" + port + "; Database=" + database + "; User Id=" + user + "; Password=" + password + "; Pooling=true;";
         }
         public override bool NonQuery(string query)
         {
