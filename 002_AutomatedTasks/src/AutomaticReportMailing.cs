@@ -51,8 +51,8 @@ namespace AutomatedTasks
             // until a longer pass ends, to be seen.
             while (!m_stop)
             {
-                // Run do stuff.
-                System.Threading.Tasks.Task pass = System.Threading.Tasks.Task.Run(() => DoStuff());
+                // Send the due reports.
+                System.Threading.Tasks.Task pass = System.Threading.Tasks.Task.Run(() => SendDueReports());
 
                 // Sleep minute.
                 Thread.Sleep(60000);
@@ -63,9 +63,9 @@ namespace AutomatedTasks
         }
 
         /// <summary>
-        /// Do stuff.
+        /// Send each company's due reports.
         /// </summary>
-        private void DoStuff()
+        private void SendDueReports()
         {
             // Load companies. A failure, such as a database that can't be reached, is logged and
             // ends the pass.
